@@ -1,0 +1,7 @@
+using UnityEngine;
+
+internal interface IDeviceInfo
+{
+    string deviceId { get; set; }
+    DataManager dataManager { get; set; }
+}
