@@ -93,7 +93,7 @@ public class UIManager_OY : MonoBehaviour
                 }
             }
             Debug.Log("serverIp:" + curIp + "  serverPort:" + curPort + "  clientIp:" + locaIp + "  clientPort:" + curLocaPort);
-            if (sourceManager.Connect(SocketType.TCP) == 1)
+            if (sourceManager.Connect(SocketType.TCP) == ConnectSocketResult.SUCCESS)
             {
                 ShowLog("MS数据广播(TCP)连接成功");
             }
