@@ -166,6 +166,11 @@ public class UIManager_OY : MonoBehaviour
             }
             if (curReomveIndex != -1)
             {
+                //移除选中项或其前面的项时,选中项前移,避免下标越界
+                if (curReomveIndex <= comDropdown.value && comDropdown.value > 0)
+                {
+                    comDropdown.value -= 1;
+                }
                 comDropdown.options.Remove(comDropdown.options[curReomveIndex]);
             }
         }

@@ -159,6 +159,11 @@ public class UIManager_Lannorix : MonoBehaviour
             }
             if (removeIndex != -1)
             {
+                //移除选中项或其前面的项时,选中项前移,避免下标越界
+                if (removeIndex <= comDropdown.value && comDropdown.value > 0)
+                {
+                    comDropdown.value -= 1;
+                }
                 comDropdown.options.Remove(comDropdown.options[removeIndex]);
             }
         }
