@@ -42,7 +42,7 @@ public class MocapScene
         scene.sourceManager.bones = new List<Transform>(scene.bones.Values).ToArray();
 
         scene.driverOY = Fill(new GameObject("Driver_OY").AddComponent<Driver_OY>(), properties);
-        string motionsFile = Path.Combine(Path.GetDirectoryName(typeof(MocapScene).Assembly.Location), "StreamingAssets", "DexterousHandMotions.json");
+        string motionsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "StreamingAssets", "DexterousHandMotions.json");
         scene.driverOY.dexterousHandMotions = JsonConvert.DeserializeObject<DexterousHandMotion[]>(File.ReadAllText(motionsFile));
         scene.driverLannorix = Fill(new GameObject("Driver_Lannorix").AddComponent<Driver_Lannorix>(), properties);
 
