@@ -24,7 +24,11 @@ public class SceneFixture : IDisposable
         scene = MocapScene.Build();
     }
 
-    public void Dispose() => Application.Quit();
+    public void Dispose()
+    {
+        Application.Quit();
+        Device.all.ForEach(d => d.Dispose());
+    }
 
     /// <summary>逐帧运行,直到条件成立或超时</summary>
     public static bool Until(Func<bool> condition, double seconds = 10)
@@ -53,6 +57,7 @@ public class SourceOrderer : ITestCaseOrderer
 /// <summary>socat 伪终端对:程序一端链接为 /dev/ttyUSB9n(插入),测试在另一端扮演设备</summary>
 public sealed class Device : IDisposable
 {
+    public static readonly List<Device> all = new List<Device>();
     public readonly string port;
     private readonly Process socat;
     private readonly SerialPort line;
@@ -66,6 +71,7 @@ public sealed class Device : IDisposable
         Assert.True(SpinWait.SpinUntil(() => File.Exists(port) && File.Exists(far), 5000));
         line = new SerialPort(far, 115200);
         line.Open();
+        all.Add(this);
     }
 
     public void Write(params byte[] bytes) => line.Write(bytes, 0, bytes.Length);
@@ -105,6 +111,7 @@ public sealed class Device : IDisposable
 
     public void Dispose()
     {
+        if (!all.Remove(this)) return;
         line.Close();
         Process.Start("kill", socat.Id.ToString()).WaitForExit();
         socat.WaitForExit();
