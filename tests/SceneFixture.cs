@@ -27,7 +27,7 @@ public class SceneFixture : IDisposable
     public void Dispose()
     {
         Application.Quit();
-        Device.all.ForEach(d => d.Dispose());
+        Device.all.ToList().ForEach(d => d.Dispose());
     }
 
     /// <summary>逐帧运行,直到条件成立或超时</summary>
