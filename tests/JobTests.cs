@@ -152,8 +152,8 @@ public class JobTests
         Disconnect(oy.portConnectBtn, device);
     }
 
-    //逐帧运行 frames 帧,返回收到的实时帧数
-    private static int CountRealTime(Device device, int frames)
+    //逐帧运行 frames 帧,等到收齐 expected 个实时帧(有时限),返回收到的实时帧数
+    private static int CountRealTime(Device device, int frames, int expected)
     {
         device.Clear();
         for (int i = 0; i < frames; i++)
@@ -161,7 +161,7 @@ public class JobTests
             Application.RunFrame();
             System.Threading.Thread.Sleep(2);
         }
-        System.Threading.Thread.Sleep(300);
+        System.Threading.SpinWait.SpinUntil(() => Commands(device, 0x51).Count >= expected, 2000);
         return Commands(device, 0x51).Count;
     }
 
@@ -170,11 +170,10 @@ public class JobTests
     {
         Device device = Plug(3);
         ConnectOY(device, 2);
-        Until(() => false, 1.2);//等 ID 扫描结束
         Select(oy.frameRateDropdown, "60");
-        Assert.Equal(12, CountRealTime(device, 12));
+        Assert.Equal(12, CountRealTime(device, 12, 12));
         Select(oy.frameRateDropdown, "1");
-        Assert.Equal(2, CountRealTime(device, 120));
+        Assert.Equal(2, CountRealTime(device, 120, 2));
         Select(oy.frameRateDropdown, "30");
         Disconnect(oy.portConnectBtn, device);
     }

@@ -87,10 +87,14 @@ public sealed class Device : IDisposable
         return received.ToArray();
     }
 
+    /// <summary>等线路静下来,丢弃至今收到的字节</summary>
     public void Clear()
     {
-        Received();
-        received.Clear();
+        do
+        {
+            Received();
+            received.Clear();
+        } while (SpinWait.SpinUntil(() => line.BytesToRead > 0, 50));
     }
 
     /// <summary>收到的 OY 帧:55 AA dst src cmd count data LRC</summary>
