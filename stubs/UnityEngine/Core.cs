@@ -60,7 +60,6 @@ namespace UnityEngine
         private Quaternion localRotation = Quaternion.identity;
 
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public void SetParent(Transform newParent)
         {
