@@ -63,6 +63,15 @@ public class JobTests
         return Commands(device, 0x00);
     }
 
+    private Device ConnectLannorix(int n)
+    {
+        Device device = Plug(n);
+        Select(lannorix.comDropdown, device.port);
+        lannorix.portConnectBtn.onClick.Invoke();
+        Assert.True(DorbedexSerialPort.Instance.GetSerialPortState(device.port));
+        return device;
+    }
+
     private void Disconnect(Button button, Device device)
     {
         button.onClick.Invoke();
@@ -206,9 +215,7 @@ public class JobTests
     [Fact]
     public void LannorixSendsServoCommandsWristAndRestart()
     {
-        Device device = Plug(5);
-        Select(lannorix.comDropdown, device.port);
-        lannorix.portConnectBtn.onClick.Invoke();
+        Device device = ConnectLannorix(5);
         scene.bones["indexFingerR"].localEulerAngles = new Vector3(0, 0, -40);
         scene.bones["middleFingerR"].localEulerAngles = new Vector3(0, 0, -20);
         scene.bones["ringFingerR"].localEulerAngles = new Vector3(0, 0, -60);
@@ -270,10 +277,7 @@ public class JobTests
     [Fact]
     public void QuitReleasesThePorts()
     {
-        Device device = Plug(7);
-        Select(lannorix.comDropdown, device.port);
-        lannorix.portConnectBtn.onClick.Invoke();
-        Assert.True(DorbedexSerialPort.Instance.GetSerialPortState(device.port));
+        Device device = ConnectLannorix(7);
         Application.Quit();
         Assert.False(DorbedexSerialPort.Instance.GetSerialPortState(device.port));
         device.Dispose();
