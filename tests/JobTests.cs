@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -82,7 +83,10 @@ public class JobTests
     [Fact]
     public void PlugAndUnplugFollowBothComDropdowns()
     {
-        Unplug(Plug(0));
+        Device connected = ConnectLannorix(0);
+        Unplug(Plug(8));
+        Assert.True(DorbedexSerialPort.Instance.GetSerialPortState(connected.port));//仍插着的设备保持连接
+        Disconnect(lannorix.portConnectBtn, connected);
     }
 
     [Fact]
@@ -215,14 +219,17 @@ public class JobTests
     [Fact]
     public void LannorixSendsServoCommandsWristAndRestart()
     {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");//小数点为逗号的系统
         Device device = ConnectLannorix(5);
         scene.bones["indexFingerR"].localEulerAngles = new Vector3(0, 0, -40);
         scene.bones["middleFingerR"].localEulerAngles = new Vector3(0, 0, -20);
         scene.bones["ringFingerR"].localEulerAngles = new Vector3(0, 0, -60);
         scene.bones["littleFingerR"].localEulerAngles = new Vector3(0, 0, -80);
         scene.bones["thumb1R"].localEulerAngles = new Vector3(0, 20.255f, 0);
+        scene.bones["thumb2R"].localEulerAngles = new Vector3(0, 25.255f, 0);
         string text() => Encoding.ASCII.GetString(device.Received());
-        const string servos = "#002P1500T0100!#003P2000T0100!#004P2000T0100!#005P0500T0100!#000P1974T0300!#001P1974T0300!";
+        const string servos = "#002P1500T0100!#003P2000T0100!#004P2000T0100!#005P0500T0100!#000P1974T0300!#001P1474T0300!";
         Assert.True(Until(() => text().Contains("{" + servos + "}")));
         lannorix.handRotationRToggle.isOn = true;
         Assert.True(Until(() => text().Contains("{" + servos + "#006P")));
@@ -230,6 +237,7 @@ public class JobTests
         Assert.True(Until(() => text().Contains("$RST!")));
         lannorix.handRotationRToggle.isOn = false;
         Disconnect(lannorix.portConnectBtn, device);
+        CultureInfo.CurrentCulture = culture;
     }
 
     [Fact]
@@ -262,7 +270,8 @@ public class JobTests
         device.Write(reply.Skip(5).ToArray());
         Assert.True(Until(() => Commands(device, 0x51).Any(f => f[2] == 4)));
 
-        device.Write(Reply(0x00, 6, 0x01, 0x00).Concat(Reply(0x00, 7, 0x01, 0x00)).ToArray());
+        //一次读到多帧,帧间夹杂散字节
+        device.Write(Reply(0x00, 5, 0x01, 0x00).Concat(Reply(0x00, 6, 0x01, 0x00)).Concat(new byte[] { 0xFF }).Concat(Reply(0x00, 7, 0x01, 0x00)).ToArray());
         Assert.True(Until(() => Commands(device, 0x51).Any(f => f[2] == 7)));
         Assert.Contains("灵巧手ID:6", fixture.log.ToString());
 

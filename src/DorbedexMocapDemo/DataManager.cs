@@ -57,12 +57,12 @@ public class DataManager
         {
             if (sp.IsOpen)
             {
-                int bytes = sp.BytesToRead;
-                if (bytes > 0)
+                try
                 {
-                    byte[] receivedBytes = new byte[bytes];
-                    try
+                    int bytes = sp.BytesToRead;
+                    if (bytes > 0)
                     {
+                        byte[] receivedBytes = new byte[bytes];
                         sp.Read(receivedBytes, 0, bytes);
                         StringBuilder sb = new StringBuilder(bytes * 2);
                         foreach (byte b in receivedBytes)
@@ -72,11 +72,10 @@ public class DataManager
                         Debug.Log("接收消息:" + sb.ToString());
                         HandleMsg(sb.ToString());
                     }
-                    catch (Exception e)
-                    {
-                        Debug.LogError("串口:" + sn + "  接收数据错误:" + e);
-                    }
-
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError("串口:" + sn + "  接收数据错误:" + e);
                 }
             }
             Thread.Sleep(sleepTime);
@@ -128,6 +127,12 @@ public class DataManager
                     }
                     HandleOYMsg(inputData.Substring(curIndex, dataLen));
                     curIndex += dataLen;
+                    //跳过帧间的杂散数据,从下一个帧头继续
+                    int nextIndex = inputData.IndexOf("55AA", curIndex);
+                    if (nextIndex != -1)
+                    {
+                        curIndex = nextIndex;
+                    }
                 }
             }
             catch (Exception)

@@ -166,7 +166,7 @@ public class Driver_Lannorix : MonoBehaviour
             }
             else if (index == 1)
             {
-                float angle = Vector3.Angle(handR.transform.right, thumb1R.transform.right);
+                float angle = Vector3.Angle(handR.transform.right, thumb2R.transform.right);
                 if (angle > 35)
                 {
                     angle = 35;

@@ -91,10 +91,10 @@ public class DorbedexSerialPort : Singleton<DorbedexSerialPort>
                         deviceChangeEvent?.Invoke(port, 1);
                         Debug.Log("拔掉设备:" + port);
                     }
-                    for (int i = 0; i < prePortList.Count; i++)
+                    for (int i = 0; i < removePortList.Count; i++)
                     {
                         //关闭设备端口
-                        string port = prePortList[i];
+                        string port = removePortList[i];
                         CloseSerialPort(port);
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Reflection;
 using UnityEngine;
 
@@ -23,7 +24,7 @@ public class TransformProperty : MonoBehaviour
         object rotationOrder = transType.GetProperty("rotationOrder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(transform, null);
 
         string[] retStr = transType.GetMethod("GetLocalEulerAngles", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(transform, new object[] { rotationOrder }).ToString().Replace('(', ' ').Replace(')', ' ').Split(',');
-        return new Vector3(float.Parse(retStr[0]), float.Parse(retStr[1]), float.Parse(retStr[2]));
+        return new Vector3(float.Parse(retStr[0], CultureInfo.InvariantCulture), float.Parse(retStr[1], CultureInfo.InvariantCulture), float.Parse(retStr[2], CultureInfo.InvariantCulture));
     }
 
     public Vector3 GetEulerAngle()
