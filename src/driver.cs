@@ -77,7 +77,7 @@ public class Driver_OY : MonoBehaviour
     }
 
     //关闭OYMotion设备
-    public bool CloseSeroalPortDevice(string portName)
+    public bool CloseSerialPortDevice(string portName)
     {
         CancelInvoke("GetProtocolVersion");
         CancelInvoke("GetAllFingerInit");
@@ -548,7 +548,7 @@ public class Driver_OY : MonoBehaviour
 
     private void OnApplicationQuit()
     {
-        Singleton<DorbedexSerialPort>.Instance.Destory();
+        Singleton<DorbedexSerialPort>.Instance.Destroy();
     }
 
     private void OnDestroy()

@@ -219,7 +219,7 @@ public class DataManager
         return lowerSevenBits.ToString("X2");
     }
 
-    public bool Destory()
+    public bool Destroy()
     {
         bool result = false;
         try

@@ -79,20 +79,20 @@ public class UIManager_OY : MonoBehaviour
             }
             sourceManager.server_ip = curIp;
             sourceManager.server_port = curPort;
-            string locaIp = Common.GetLocalIP("192");
-            sourceManager.client_ip = locaIp;
-            string curLocaPort = string.Empty;
+            string localIp = Common.GetLocalIP("192");
+            sourceManager.client_ip = localIp;
+            string curLocalPort = string.Empty;
             for (int i = 0; i < 5; i++)
             {
                 int tarPort = UnityEngine.Random.Range(2000, 60000);
                 if (Common.IsPortAvailable(tarPort, ProtocolType.Tcp))
                 {
-                    curLocaPort = tarPort.ToString();
-                    sourceManager.client_port = curLocaPort;
+                    curLocalPort = tarPort.ToString();
+                    sourceManager.client_port = curLocalPort;
                     break;
                 }
             }
-            Debug.Log("serverIp:" + curIp + "  serverPort:" + curPort + "  clientIp:" + locaIp + "  clientPort:" + curLocaPort);
+            Debug.Log("serverIp:" + curIp + "  serverPort:" + curPort + "  clientIp:" + localIp + "  clientPort:" + curLocalPort);
             if (sourceManager.Connect(SocketType.TCP) == ConnectSocketResult.SUCCESS)
             {
                 ShowLog("MS数据广播(TCP)连接成功");
@@ -118,7 +118,7 @@ public class UIManager_OY : MonoBehaviour
             string serialPortName = comDropdown.options[curValue].text;
             if (Singleton<DorbedexSerialPort>.Instance.GetSerialPortState(serialPortName))
             {
-                if (Driver_OY.Instance.CloseSeroalPortDevice(serialPortName))
+                if (Driver_OY.Instance.CloseSerialPortDevice(serialPortName))
                 {
                     ShowLog("关闭设备成功");
                 }
@@ -156,22 +156,22 @@ public class UIManager_OY : MonoBehaviour
         else if (type == 1)
         {
             //移除
-            int curReomveIndex = -1;
+            int curRemoveIndex = -1;
             for (int i = 0; i < comDropdown.options.Count; i++)
             {
                 if (comDropdown.options[i].text == portName)
                 {
-                    curReomveIndex = i;
+                    curRemoveIndex = i;
                 }
             }
-            if (curReomveIndex != -1)
+            if (curRemoveIndex != -1)
             {
                 //移除选中项或其前面的项时,选中项前移,避免下标越界
-                if (curReomveIndex <= comDropdown.value && comDropdown.value > 0)
+                if (curRemoveIndex <= comDropdown.value && comDropdown.value > 0)
                 {
                     comDropdown.value -= 1;
                 }
-                comDropdown.options.Remove(comDropdown.options[curReomveIndex]);
+                comDropdown.options.Remove(comDropdown.options[curRemoveIndex]);
             }
         }
         //刷新下拉框显示

@@ -62,7 +62,7 @@ public class Driver_Lannorix : MonoBehaviour
         bool res = DorbedexSerialPort.Instance.OpenSerialPort(portName, 115200, Parity.None, 8, StopBits.One, false, false);
         return res;
     }
-    public bool CloseSeroalPortDevice(string portName)
+    public bool CloseSerialPortDevice(string portName)
     {
         bool res = DorbedexSerialPort.Instance.CloseSerialPort(portName);
         return res;
@@ -298,7 +298,7 @@ public class Driver_Lannorix : MonoBehaviour
 
     private void OnApplicationQuit()
     {
-        DorbedexSerialPort.Instance.Destory();
+        DorbedexSerialPort.Instance.Destroy();
     }
     private void OnDestroy()
     {

@@ -44,7 +44,7 @@ public class DorbedexSerialPort : Singleton<DorbedexSerialPort>
         Task.Run(() =>
         {
             Thread.Sleep(2000);
-            searchDeviceTimer = new UniversalTimer(OnSearDeviceTimerEvent, 1500);  //监视COM口变化
+            searchDeviceTimer = new UniversalTimer(OnSearchDeviceTimerEvent, 1500);  //监视COM口变化
             searchDeviceTimer.StartTimer();
         });
     }
@@ -56,7 +56,7 @@ public class DorbedexSerialPort : Singleton<DorbedexSerialPort>
     /// </summary>
     /// <param name="source"></param>
     /// <param name="e"></param>
-    private void OnSearDeviceTimerEvent(object source, ElapsedEventArgs e)
+    private void OnSearchDeviceTimerEvent(object source, ElapsedEventArgs e)
     {
         if (Loom.Instance == null)
         {
@@ -194,7 +194,7 @@ public class DorbedexSerialPort : Singleton<DorbedexSerialPort>
                 }
                 if (spi.dataManager != null)
                 {
-                    spi.dataManager.Destory();
+                    spi.dataManager.Destroy();
                 }
                 res = true;
                 Debug.Log(string.Format("设备:{0}  资源释放成功", portName));
@@ -347,14 +347,14 @@ public class DorbedexSerialPort : Singleton<DorbedexSerialPort>
     /// <summary>
     /// 析构资源
     /// </summary>
-    public bool Destory()
+    public bool Destroy()
     {
         bool res = false;
         try
         {
             if (searchDeviceTimer != null)
             {
-                searchDeviceTimer.DestoryTimer();
+                searchDeviceTimer.DestroyTimer();
                 searchDeviceTimer = null;
             }
             if (deviceChangeEvent != null)

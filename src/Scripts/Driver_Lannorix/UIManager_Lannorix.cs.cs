@@ -122,7 +122,7 @@ public class UIManager_Lannorix : MonoBehaviour
             {
                 //已经连接设备,执行断开操作
                 //断开设备动作
-                Driver_Lannorix.Instance.CloseSeroalPortDevice(comPort);
+                Driver_Lannorix.Instance.CloseSerialPortDevice(comPort);
             }
             else
             {

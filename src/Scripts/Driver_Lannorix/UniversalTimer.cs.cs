@@ -17,7 +17,7 @@ public class UniversalTimer
     }
     ~UniversalTimer()
     {
-        DestoryTimer();
+        DestroyTimer();
     }
     private void SetTimer(ElapsedEventHandler elapsedEventHandler, double interval, bool autoReset)
     {
@@ -69,7 +69,7 @@ public class UniversalTimer
     /// <summary>
     /// 销毁定时器
     /// </summary>
-    public void DestoryTimer()
+    public void DestroyTimer()
     {
         if (timer != null)
         {
