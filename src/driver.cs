@@ -97,45 +97,33 @@ public class Driver_OY : MonoBehaviour
 
         //第2指
         var dataLE = SplitShort((short)GetMappingPWM(0, 0, thumb2L));
-        byte click = dataLE.Item1;
-        byte wid = dataLE.Item2;
-        buffer[6] = wid;//低8位
-        buffer[7] = click;//高8位
+        buffer[6] = dataLE.Item2;//低8位
+        buffer[7] = dataLE.Item1;//高8位
         buffer[8] = 0xFF;
         //第3指
         var dataLE1 = SplitShort((short)GetMappingPWM(0, 1, indexFingerL));
-        byte click1 = dataLE1.Item1;
-        byte wid1 = dataLE1.Item2;
-        buffer[9] = wid1;
-        buffer[10] = click1;
+        buffer[9] = dataLE1.Item2;
+        buffer[10] = dataLE1.Item1;
         buffer[11] = 0xFF;
         //第4指
         var dataLE2 = SplitShort((short)GetMappingPWM(0, 2, middleFingerL));
-        byte click2 = dataLE2.Item1;
-        byte wid2 = dataLE2.Item2;
-        buffer[12] = wid2;
-        buffer[13] = click2;
+        buffer[12] = dataLE2.Item2;
+        buffer[13] = dataLE2.Item1;
         buffer[14] = 0xFF;
         //第5指
         var dataLE3 = SplitShort((short)GetMappingPWM(0, 3, ringFingerL));
-        byte click3 = dataLE3.Item1;
-        byte wid3 = dataLE3.Item2;
-        buffer[15] = wid3;
-        buffer[16] = click3;
+        buffer[15] = dataLE3.Item2;
+        buffer[16] = dataLE3.Item1;
         buffer[17] = 0xFF;
         //第6指
         var dataLE4 = SplitShort((short)GetMappingPWM(0, 4, littleFingerL));
-        byte click4 = dataLE4.Item1;
-        byte wid4 = dataLE4.Item2;
-        buffer[18] = wid4;
-        buffer[19] = click4;
+        buffer[18] = dataLE4.Item2;
+        buffer[19] = dataLE4.Item1;
         buffer[20] = 0xFF;
         //第1指
         var dataLE5 = SplitShort((short)GetMappingPWM(0, 5, thumb1L));
-        byte click5 = dataLE5.Item1;
-        byte wid5 = dataLE5.Item2;
-        buffer[21] = wid5;
-        buffer[22] = click5;
+        buffer[21] = dataLE5.Item2;
+        buffer[22] = dataLE5.Item1;
         buffer[23] = 0xFF;
         //校验码
         buffer[24] = CalculateLRC(buffer, 18);
@@ -176,7 +164,7 @@ public class Driver_OY : MonoBehaviour
                 {
                     MotionSequences motion = curDexterousHandMotion.motionSequences[motionIndex];
                     //先延时
-                    yield return new WaitForSeconds((float)motion.delay / 1000.0f);
+                    yield return new WaitForSeconds(motion.delay / 1000.0f);
                     string hexString = string.Empty;
                     hexString += "55AA";
                     hexString += handID.ToString("X2");
