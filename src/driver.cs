@@ -57,11 +57,11 @@ public class Driver_OY : MonoBehaviour
         float qz = q.z;
         float qw = q.w;
 
-        // Calculate the roll (in degrees) using full rotation range
-        float roll = 2.0f * (qw * qx - qy * qz);
-        float pitch = 1.0f - 2.0f * (qx * qx + qz * qz);
+        // 按完整的旋转范围计算绕x轴的俯仰角(度)
+        float sinPitch = 2.0f * (qw * qx - qy * qz);
+        float cosPitch = 1.0f - 2.0f * (qx * qx + qz * qz);
 
-        return Mathf.Atan2(roll, pitch) * Mathf.Rad2Deg;
+        return Mathf.Atan2(sinPitch, cosPitch) * Mathf.Rad2Deg;
     }
 
     //打开OYMotion设备

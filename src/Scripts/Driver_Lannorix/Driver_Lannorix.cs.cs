@@ -51,21 +51,17 @@ public class Driver_Lannorix : MonoBehaviour
     public static float ExtractFullRangePitch(Quaternion q)
     {
         var x = q.x; var y = q.y; var z = q.z; var w = q.w;
-        float sinY = 2f * (w * x - y * z);
-        float cosY = 1f - 2f * (x * x + z * z);
-        float yawRadians = Mathf.Atan2(sinY, cosY);
-        float yawDegrees = yawRadians * Mathf.Rad2Deg;
-        return yawDegrees;
+        float sinPitch = 2f * (w * x - y * z);
+        float cosPitch = 1f - 2f * (x * x + z * z);
+        return Mathf.Atan2(sinPitch, cosPitch) * Mathf.Rad2Deg;
     }
     public bool OpenSerialPortDevice(string portName)
     {
-        bool res = DorbedexSerialPort.Instance.OpenSerialPort(portName, 115200, Parity.None, 8, StopBits.One, false, false);
-        return res;
+        return DorbedexSerialPort.Instance.OpenSerialPort(portName, 115200, Parity.None, 8, StopBits.One, false, false);
     }
     public bool CloseSerialPortDevice(string portName)
     {
-        bool res = DorbedexSerialPort.Instance.CloseSerialPort(portName);
-        return res;
+        return DorbedexSerialPort.Instance.CloseSerialPort(portName);
     }
     /// <summary>
     /// 重启控制器

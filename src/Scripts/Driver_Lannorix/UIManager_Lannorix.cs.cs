@@ -75,8 +75,7 @@ public class UIManager_Lannorix : MonoBehaviour
                 for (int i = 0; i < 5; i++)
                 {
                     int tempPort = UnityEngine.Random.Range(2000, 60000);
-                    bool isAva = Common.IsPortAvailable(tempPort, ProtocolType.Tcp);
-                    if (isAva)
+                    if (Common.IsPortAvailable(tempPort, ProtocolType.Tcp))
                     {
                         newClientPort = tempPort.ToString();
                         sourceManager.client_port = newClientPort;
