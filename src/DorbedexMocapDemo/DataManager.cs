@@ -153,12 +153,12 @@ public class DataManager
         {
             return;
         }
-        string flag2 = dataStr.Substring(8, 2);
-        bool isResponseMsg = HighestBit(flag2);
-        flag2 = ConvertLow7(flag2);
+        string flag1 = dataStr.Substring(8, 2);
+        bool isResponseMsg = HighestBit(flag1);
+        flag1 = ConvertLow7(flag1);
         if (isResponseMsg)
         {
-            if (flag2 == "00")
+            if (flag1 == "00")
             {
                 //保持连接
                 isOYDevice = true;
@@ -167,11 +167,11 @@ public class DataManager
                     Driver_OY.Instance.SetOYInfo(true, dataStr.Substring(6, 2));
                 });
             }
-            else if (flag2 == "01")
+            else if (flag1 == "01")
             {
 
             }
-            else if (flag2 == "51")
+            else if (flag1 == "51")
             {
                 //灵巧手状态查询
             }
@@ -197,8 +197,7 @@ public class DataManager
     {
         byte bitValue = Convert.ToByte(hex, 16);
         // 通过按位与操作检查最高位是否为0
-        bool isBitOne = (bitValue & 0x80) == 0;
-        return isBitOne;
+        return (bitValue & 0x80) == 0;
     }
 
     /// <summary>
