@@ -207,7 +207,7 @@ public class Driver_OY : MonoBehaviour
     }
 
     /// <summary>
-    /// P山峰映射pwm值
+    /// 骨骼角度映射pwm值
     /// </summary>
     /// <param name="type">0代表OYMotion</param>
     /// <param name="index">TransformProperty类型：拇指1，拇指2，食指，中指，无名指，小指</param>
@@ -474,7 +474,7 @@ public class Driver_OY : MonoBehaviour
         // 计算旋转轴在 fromRotation 空间中的向前分量
         float forwardComponent = Vector3.Dot(axis.normalized, forwardInLocalSpace);
 
-        // 涨缩前间的角度
+        // 绕向前轴的角度
         float anglea = angle * forwardComponent;
         if (anglea < -180)
         {

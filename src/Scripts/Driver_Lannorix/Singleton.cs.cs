@@ -1,5 +1,5 @@
 /// <summary>
-/// 简单的单列
+/// 简单的单例
 /// </summary>
 /// <typeparam name="T"></typeparam>
 public class Singleton<T> where T : class, new()

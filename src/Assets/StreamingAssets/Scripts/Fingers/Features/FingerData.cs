@@ -2,23 +2,22 @@ using Newtonsoft.Json;
 using UnityEngine;
 
 /// <summary>
-/// Uma estrutura simples para holds os ângulos atuais e limites mínimos/máximos
-/// de um dedo.
+/// 一根手指的当前角度及最小/最大值
 /// </summary>
 public struct FingerAngle
 {
     /// <summary>
-    /// Valor atual da angulação deste dedo.
+    /// 手指当前角度
     /// </summary>
     public float curValue;
 
     /// <summary>
-    /// Valor mínimo observado deste dedo.
+    /// 观测到的最小角度
     /// </summary>
     public float minValue;
 
     /// <summary>
-    /// Valor máximo observado deste dedo.
+    /// 观测到的最大角度
     /// </summary>
     public float maxValue;
 }
