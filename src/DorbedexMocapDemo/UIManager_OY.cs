@@ -236,7 +236,7 @@ public class UIManager_OY : MonoBehaviour
         }
         else
         {
-            comDropdown.captionText.text = ("");
+            comDropdown.captionText.text = "";
         }
     }
 
