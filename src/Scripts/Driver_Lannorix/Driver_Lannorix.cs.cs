@@ -95,31 +95,31 @@ public class Driver_Lannorix : MonoBehaviour
         string handStr = string.Empty;
 
         thumb1Str = "#000";
-        thumb1Str += "P" + (GetMappingPWM(1, 0, thumb1R).ToString("D4"));
+        thumb1Str += "P" + GetMappingPWM(1, 0, thumb1R).ToString("D4");
         thumb1Str += "T0300!";
 
         thumb2Str = "#001";
-        thumb2Str += "P" + (GetMappingPWM(1, 1, thumb2R).ToString("D4"));
+        thumb2Str += "P" + GetMappingPWM(1, 1, thumb2R).ToString("D4");
         thumb2Str += "T0300!";
 
         indexStr = "#002";
-        indexStr += "P" + (GetMappingPWM(1, 2, indexFingerR).ToString("D4"));
+        indexStr += "P" + GetMappingPWM(1, 2, indexFingerR).ToString("D4");
         indexStr += "T0100!";
 
         middleStr = "#003";
-        middleStr += "P" + (GetMappingPWM(1, 3, middleFingerR).ToString("D4"));
+        middleStr += "P" + GetMappingPWM(1, 3, middleFingerR).ToString("D4");
         middleStr += "T0100!";
 
         ringStr = "#004";
-        ringStr += "P" + (GetMappingPWM(1, 4, ringFingerR).ToString("D4"));
+        ringStr += "P" + GetMappingPWM(1, 4, ringFingerR).ToString("D4");
         ringStr += "T0100!";
 
         littleStr = "#005";
-        littleStr += "P" + (GetMappingPWM(1, 5, littleFingerR).ToString("D4"));
+        littleStr += "P" + GetMappingPWM(1, 5, littleFingerR).ToString("D4");
         littleStr += "T0100!";
 
         handStr = "#006";
-        handStr += "P" + (GetMappingPWM(1, 6, handR).ToString("D4"));
+        handStr += "P" + GetMappingPWM(1, 6, handR).ToString("D4");
         handStr += "T0100!";
 
 
