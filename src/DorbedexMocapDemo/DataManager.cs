@@ -10,7 +10,7 @@ public class DataManager
 {
     //串口
     private SerialPort sp;
-    private string sn;
+    private string portName;
 
     //数据接收线程
     private Thread receiveMsgThread;
@@ -41,7 +41,7 @@ public class DataManager
     public DataManager(SerialPort sp)
     {
         this.sp = sp;
-        sn = sp.PortName;
+        portName = sp.PortName;
         msgQueue = new ConcurrentQueue<string>();
         sleepTime = TimeSpan.FromTicks(100);
         //启动数据接收线程
@@ -75,7 +75,7 @@ public class DataManager
                 }
                 catch (Exception e)
                 {
-                    Debug.LogError("串口:" + sn + "  接收数据错误:" + e);
+                    Debug.LogError("串口:" + portName + "  接收数据错误:" + e);
                 }
             }
             Thread.Sleep(sleepTime);
